@@ -36,19 +36,18 @@ public class ProgramTests : IDisposable
     public void MovesOtherFilesByCreationDate()
     {
         string file = Write("note.txt", Encoding.ASCII.GetBytes("text"));
-        DateTime created = File.GetCreationTime(file);
+        string expected = Path.Combine(CreationFolder(file), "note.txt");
 
         Run("-i", In, "-o", Out);
 
-        Assert.True(File.Exists(Path.Combine(Out, $"{created:yyyy}", $"{created:MM}", "note.txt")));
+        Assert.True(File.Exists(expected));
     }
 
     [Fact]
     public void LeavesDuplicateNameInPlace()
     {
         string file = Write("note.txt", Encoding.ASCII.GetBytes("new"));
-        DateTime created = File.GetCreationTime(file);
-        string existing = Path.Combine(Out, $"{created:yyyy}", $"{created:MM}", "note.txt");
+        string existing = Path.Combine(CreationFolder(file), "note.txt");
         Directory.CreateDirectory(Path.GetDirectoryName(existing));
         File.WriteAllText(existing, "old");
 
@@ -85,12 +84,12 @@ public class ProgramTests : IDisposable
         // DateTime comes before DateTimeOriginal; a DateTime that does not parse sends the file to its creation date
         Write("first.jpg", Jpeg((ExifDirectoryBase.TagDateTime, "2018:03:01 00:00:00"), (ExifDirectoryBase.TagDateTimeOriginal, "2019:05:12 10:20:30")));
         string bad = Write("bad.jpg", Jpeg((ExifDirectoryBase.TagDateTime, "2018:13:45 00:00:00"), (ExifDirectoryBase.TagDateTimeOriginal, "2019:05:12 10:20:30")));
-        DateTime created = File.GetCreationTime(bad);
+        string expected = Path.Combine(CreationFolder(bad), "bad.jpg");
 
         Run("-i", In, "-o", Out);
 
         Assert.True(File.Exists(Path.Combine(Out, "2018", "03", "first.jpg")));
-        Assert.True(File.Exists(Path.Combine(Out, $"{created:yyyy}", $"{created:MM}", "bad.jpg")));
+        Assert.True(File.Exists(expected));
     }
 
     private string Write(string name, byte[] content)
@@ -99,6 +98,15 @@ public class ProgramTests : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         File.WriteAllBytes(path, content);
         return path;
+    }
+
+    /// <summary>
+    /// The output folder a file goes to by its creation date; taken before the run moves it.
+    /// </summary>
+    private string CreationFolder(string file)
+    {
+        DateTime created = File.GetCreationTime(file);
+        return Path.Combine(Out, $"{created:yyyy}", $"{created:MM}");
     }
 
     private static string Run(params string[] args)
