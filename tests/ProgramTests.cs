@@ -35,12 +35,16 @@ public class ProgramTests : IDisposable
     [Fact]
     public void MovesOtherFilesByCreationDate()
     {
-        string file = Write("note.txt", Encoding.ASCII.GetBytes("text"));
+        // Files at the top are listed first; one that cannot be moved (a folder holds its name) does not stop the rest
+        string blocked = Write("blocked.txt", Encoding.ASCII.GetBytes("text"));
+        Directory.CreateDirectory(Path.Combine(CreationFolder(blocked), "blocked.txt"));
+        string file = Write(Path.Combine("sub", "note.txt"), Encoding.ASCII.GetBytes("text"));
         string expected = Path.Combine(CreationFolder(file), "note.txt");
 
-        Run("-i", In, "-o", Out);
+        string output = Run("-i", In, "-o", Out);
 
         Assert.True(File.Exists(expected));
+        Assert.Contains("Failed to move file: " + blocked, output);
     }
 
     [Fact]

@@ -88,14 +88,22 @@ internal class FileOrganizerCommand
         string[] files = Directory.GetFiles(rootFolder, "*", SearchOption.AllDirectories);
         foreach (string file in files)
         {
-            // Get the creation date of the file
-            DateTime creationDate = File.GetCreationTime(file);
+            try
+            {
+                // Get the creation date of the file
+                DateTime creationDate = File.GetCreationTime(file);
 
-            // complete the full destination directory path
-            string destinationFolder = Path.Combine(saveRootFolder, $"{creationDate:yyyy}", $"{creationDate:MM}");
+                // complete the full destination directory path
+                string destinationFolder = Path.Combine(saveRootFolder, $"{creationDate:yyyy}", $"{creationDate:MM}");
 
-            // Move the file to the destination folder
-            MoveFileToFolder(file, destinationFolder);
+                // Move the file to the destination folder
+                MoveFileToFolder(file, destinationFolder);
+            }
+            catch (Exception ex)
+            {
+                // One file that cannot be moved does not stop the rest
+                Console.WriteLine("Failed to move file: " + file + ". Error: " + ex.Message);
+            }
         }
     }
 
