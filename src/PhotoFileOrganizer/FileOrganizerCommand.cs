@@ -144,9 +144,9 @@ internal class FileOrganizerCommand
         {
             return;
         }
-        foreach (var ifd0Directory in directories.OfType<ExifSubIfdDirectory>())
+        foreach (var subIfdDirectory in directories.OfType<ExifSubIfdDirectory>())
         {
-            var value = ifd0Directory.GetDescription(tag);
+            var value = subIfdDirectory.GetDescription(tag);
             if (!string.IsNullOrEmpty(value))
             {
                 result = value;
